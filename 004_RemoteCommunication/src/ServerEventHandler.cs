@@ -1,0 +1,4 @@
+namespace RemoteCommunication
+{
+	public delegate void ServerEventHandler(object sender, ServerEventArgs e);
+}
