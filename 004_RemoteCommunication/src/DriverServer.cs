@@ -64,10 +64,10 @@ namespace RemoteCommunication
 
 			try
 			{
-				stream.BeginRead(buffer, 0, 0, datareadycallback, this);
 				clientTimer = new System.Timers.Timer(5000);
 				clientTimer.Elapsed += new ElapsedEventHandler(OnClientTimeout);
 				clientTimer.Start();
+				stream.BeginRead(buffer, 0, 0, datareadycallback, this);
 			}
 			catch (Exception exc)
 			{
