@@ -201,5 +201,39 @@ namespace Tests
             Assert.Contains("Panel diodes: 0x0FFF", output.ToString());
             Assert.EndsWith("Panel diodes: 0x0000", output.ToString().TrimEnd());
         }
+    
+        [Fact]
+        public void ClosesTheHmiWhileAClientIsJoinedAndStartsItAgainAfter()
+        {
+            Hmi.Display(null);
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/AmzServer") + ":" + path);
+            try
+            {
+                using (new WorkFolder())
+                {
+                    Directory.CreateDirectory(@"D:/HMI\");
+                    using (new RunningServer(new TcpServer(new DriverServer(), 17071, RunningServer.Board)))
+                    {
+                        Assert.True(Desktop.Shows("AmazonServer", true));
+                        using (var first = new WireClient(17071))
+                        using (var second = new WireClient(17071))
+                        {
+                            first.Send(1);
+                            second.Send(1);
+                            first.Receive(out _);
+                            second.Receive(out _);
+                            Assert.True(Desktop.Shows("AmazonServer", false));
+                        }
+                        Assert.True(Desktop.Shows("AmazonServer", true));
+                    }
+                }
+            }
+            finally
+            {
+                Desktop.Close("AmazonServer");
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
     }
 }
