@@ -7,7 +7,7 @@ namespace RemoteCommunication
 	//		each call waits a bounded time for it, and a request that got no message stays open for the next call.
 	internal class SyncMessageRequest
 	{
-		internal const int WAIT_TIME = 500;
+		private const int WAIT_TIME = 500;
 
 		private IDriver driver;
 		private Task<short[]> request = null;
