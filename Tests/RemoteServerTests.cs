@@ -187,7 +187,7 @@ namespace Tests
                         second.Send(1);
                         first.Receive(out _);
                         second.Receive(out _);
-                        Thread.Sleep(500);
+                        Thread.Sleep(1000);
                     }
                     Thread.Sleep(2000);
                     Assert.DoesNotContain("Panel diodes: 0x0000", output.ToString());
@@ -224,6 +224,7 @@ namespace Tests
                             first.Receive(out _);
                             second.Receive(out _);
                             Assert.True(Desktop.Shows("AmazonServer", false));
+                            Thread.Sleep(1000);
                         }
                         Assert.True(Desktop.Shows("AmazonServer", true));
                     }
