@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.Win32;
 using RemoteCommunication;
@@ -51,27 +50,21 @@ namespace Tests
         }
     }
 
-    // The windows on the display, seen through the desktop's User32.
+    // The windows on the display, seen through RemoteServer's User32.
     static class Desktop
     {
-        [DllImport("user32.dll")]
-        static extern IntPtr FindWindow(IntPtr zeroOnly, string caption);
-
-        [DllImport("user32.dll")]
-        static extern IntPtr SendMessage(IntPtr window, uint message, IntPtr wparam, IntPtr lparam);
-
         // whether a window with this caption is up (or gone) within 15 s
         public static bool Shows(string caption, bool up)
         {
             for (int wait = 0; wait < 15000; wait += 200, Thread.Sleep(200))
-                if ((FindWindow(IntPtr.Zero, caption) != IntPtr.Zero) == up)
+                if ((User32.FindWindowByCaption(IntPtr.Zero, caption) != IntPtr.Zero) == up)
                     return true;
             return false;
         }
 
         public static void Close(string caption)
         {
-            SendMessage(FindWindow(IntPtr.Zero, caption), 0x10, IntPtr.Zero, IntPtr.Zero);
+            User32.SendMessage(User32.FindWindowByCaption(IntPtr.Zero, caption), User32.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
         }
     }
 
