@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using DebugUtility;
 using RemoteCommunication;
@@ -101,6 +103,22 @@ namespace Tests
         }
 
         [Fact]
+        public void ClosesTheRelayConnectionWhenTheHandshakeFails()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 17013);
+            listener.Start();
+            var relay = new DSDriverRemote("127.0.0.1", 17013);
+            new Thread(() => relay.InitializeHardware()) { IsBackground = true }.Start();
+            using (Socket server = listener.AcceptSocket())
+            {
+                server.Send(new byte[] { 7, 1, 0, 0, 0, 0, 0, 0, 0, 0 });
+                server.ReceiveTimeout = 3000;
+                Assert.Equal(0, server.Receive(new byte[10]));
+            }
+            listener.Stop();
+        }
+
+        [Fact]
         public void AcceptsTwoConfirmedClientsAndDropsSilentOnes()
         {
             using (new RunningServer(new TcpServer(new DriverServer(), 17021, RunningServer.Board)))
@@ -148,6 +166,25 @@ namespace Tests
                     writer.Send(1, AM_CONST.IOCTL_AMADSPDRIVER_DSP_WRITE_DM, new short[4 + 1021]);
                     Assert.True(writer.DroppedWithin(1000));
                 }
+            }
+        }
+
+        [Fact]
+        public void AWriteCutShortLeavesTheBoardMemoryAsItWas()
+        {
+            using (new RunningServer(new TcpServer(new DriverServer(), 17045, RunningServer.Board)))
+            using (var wire = new WireClient(17045))
+            {
+                var board = new DSDriverLocal(RunningServer.Board);
+                short[] read;
+                int bytes;
+                board.WriteDspDataMemory(300, 2, 1, new short[] { 1, 2 });
+                // address 300, 2 words, module 1: the first word comes, the second does not
+                wire.SendPart(9 + 12 + 8 + 2, AM_CONST.IOCTL_AMADSPDRIVER_DSP_WRITE_DM, 300, 0, 2, 1, 9, 9);
+                Thread.Sleep(500);
+                board.ReadDspDataMemory(300, 2, 1, out read, out bytes);
+                board.Close();
+                Assert.Equal(new short[] { 1, 2 }, read);
             }
         }
 
@@ -234,6 +271,23 @@ namespace Tests
             {
                 Desktop.Close("AmazonServer");
                 Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+
+        [Fact]
+        public void ServesClientsWhenTheHmiProgramDoesNotStart()
+        {
+            Hmi.Display(null);
+            using (new WorkFolder())
+            {
+                Directory.CreateDirectory(@"D:/HMI\");
+                using (new RunningServer(new TcpServer(new DriverServer(), 17081, RunningServer.Board)))
+                using (var client = new WireClient(17081))
+                {
+                    client.Send(1);
+                    Assert.Equal(252, client.Receive(out _)[0]);
+                    Thread.Sleep(500);
+                }
             }
         }
     }

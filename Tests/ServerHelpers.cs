@@ -4,29 +4,31 @@ using System.Net.Sockets;
 using System.Threading;
 using Microsoft.Win32;
 using RemoteCommunication;
+using Xunit;
 
 namespace Tests
 {
-    // A TcpServer started as RemoteServer starts it, on a thread of its own.
+    // A TcpServer started as RemoteServer starts it, on a thread of its own; Stop must end its Start.
     sealed class RunningServer : IDisposable
     {
         public const string Board = @"\\.\Amadspdriver0";
         readonly TcpServer server;
         readonly Thread thread;
+        Exception failure;
 
         public RunningServer(TcpServer tcpserver)
         {
             server = tcpserver;
-            thread = new Thread(() => { try { server.Start(); } catch (Exception) { } }) { IsBackground = true };
+            thread = new Thread(() => { try { server.Start(); } catch (Exception e) { failure = e; } }) { IsBackground = true };
             thread.Start();
             Thread.Sleep(500);
         }
 
         public void Dispose()
         {
-            // Stop closes the server's events before it drops the connections left, and ends on their null
-            try { server.Stop(); } catch (NullReferenceException) { }
-            thread.Join(2000);
+            server.Stop();
+            Assert.True(thread.Join(2000));
+            Assert.Null(failure);
         }
     }
 
@@ -88,6 +90,18 @@ namespace Tests
         // a packet: type, len, maxlen, dummy, then the order (controlCode, inLength, outLength) and its input
         public void Send(byte type, uint controlcode = 0, params short[] input)
         {
+            writer.Write(Packet(type, controlcode, input));
+        }
+
+        // the first bytes of an order alone, then the connection closes
+        public void SendPart(int bytes, uint controlcode, params short[] input)
+        {
+            writer.Write(Packet(1, controlcode, input), 0, bytes);
+            tcp.Close();
+        }
+
+        static byte[] Packet(byte type, uint controlcode, short[] input)
+        {
             var packet = new BinaryWriter(new MemoryStream());
             packet.Write(type);
             packet.Write((short)(controlcode == 0 ? 0 : 9 + 12 + input.Length * 2));
@@ -101,7 +115,7 @@ namespace Tests
                 foreach (short word in input)
                     packet.Write(word);
             }
-            writer.Write(((MemoryStream)packet.BaseStream).ToArray());
+            return ((MemoryStream)packet.BaseStream).ToArray();
         }
 
         // the answer: its type, then the status and data of a type-1 answer

@@ -287,6 +287,8 @@ namespace RemoteCommunication
 					Logger.Write(System.Diagnostics.TraceLevel.Error, "WRITE_DM leaving...");
 					Logger.WriteException(System.Diagnostics.TraceLevel.Error, exc);
 					this.HandleException(exc);
+					Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Exit);
+					return;
 				}
 				outdata.status = server.DriverS.WriteDspDataMemory(wd.memoryAddress, wd.bufferSize, wd.moduleNumber, wd.shortDataArray) ? STATUS_OK : STATUS_FAIL;
 				outdata.bytesReturned = 0;

@@ -111,6 +111,10 @@ namespace RemoteCommunication
 				this.connectDone.Reset();
 				stream.BeginRead( buffer, 0, 0, new AsyncCallback(this.ConnectCallback), this ); 
 				online = connectDone.WaitOne(8000, true);
+				if (!online)
+				{
+					DisconnectFromServer();
+				}
 			} 
 			catch (Exception ex) 
 			{
@@ -129,7 +133,7 @@ namespace RemoteCommunication
 			{
 				Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EnterMethod );
 				
-				if (online)
+				if (server != null)
 				{
 					Logger.Write(TraceLevel.Info, "disconnect...");
 					try 
@@ -256,6 +260,7 @@ namespace RemoteCommunication
 					default:
 					{
 						Logger.Write(TraceLevel.Error, "unknown packet received...");
+						throw new System.IO.IOException("ReceivePackage - unknown packet type " + returnPacket.type);
 					}
 					break;
 				}

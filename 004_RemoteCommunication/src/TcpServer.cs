@@ -52,6 +52,7 @@ namespace RemoteCommunication
 
 
 		private object			   syncObject = new object();
+		private object			   eventsObject = new object();	// held by Start while it listens to the client events
 
 		private AutoResetEvent	   clientDropEvent  = null;     // signalled by a
 															    // TcpClientService object when a connection drops
@@ -83,7 +84,11 @@ namespace RemoteCommunication
 		}
 	public void SignalDrop()
 	{
-		clientDropEvent.Set();
+		// Stop has closed the events before it drops the connections left
+		if (clientDropEvent != null)
+		{
+			clientDropEvent.Set();
+		}
 	}
 
 	public void SignalJoin()
@@ -202,7 +207,10 @@ namespace RemoteCommunication
 		// this simply shows that the server is ready to accept connections.
 			panelDiode.SetPanelDiodes(16, 0x0FFF);
 
-			ProcClientEvents();
+			lock(eventsObject)
+			{
+				ProcClientEvents();
+			}
 
 			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
 		}
@@ -316,6 +324,10 @@ namespace RemoteCommunication
 
 		public void Stop()
 		{
+			// end the event loop of Start, and wait for it, before the events are closed
+			procClientEvents = false;
+			lock(eventsObject) {}
+
 			lock(syncObject)
 			{
 				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
@@ -501,6 +513,7 @@ namespace RemoteCommunication
 
 			if (fEx == true)
 			{
+				client.Close();
 				HandleException(err);
 			}
 
@@ -616,15 +629,24 @@ namespace RemoteCommunication
 			foreach (ManagementObject mo in moc) 
 			{ 
 				KillProcessAndChildren(Convert.ToInt32(mo["ProcessID"])); 
+				mo.Dispose();
 			} 
+			moc.Dispose();
+			mos.Dispose();
 			try 
 			{ 
 				Process proc = Process.GetProcessById(pid); 
 				proc.Kill(); 
+				proc.Close();
 			} 
 			catch (ArgumentException) 
 			{ 
 				//Process already exited. 
+				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Warning, "process already exited");
+			}
+			catch (InvalidOperationException) 
+			{ 
+				//Process exited before it was killed. 
 				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Warning, "process already exited");
 			}
 
@@ -711,6 +733,10 @@ namespace RemoteCommunication
 			}
 
 			// launch the amzserver app...
+			if (procAmzserver != null)
+			{
+				procAmzserver.Close();
+			}
 			procAmzserver = new Process();
 
 			procAmzserver.StartInfo.FileName = AMZSERVER_PROCESS_NAME;
@@ -731,9 +757,11 @@ namespace RemoteCommunication
 				// Start the process.
 				procAmzserver.Start();
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
-				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Error, "Failed to start AMZSERVER.\nError message %d.".Replace("%d", Marshal.GetLastWin32Error().ToString()));
+				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Error, "Failed to start AMZSERVER.\nError message %d.".Replace("%d", e.Message));
+				procAmzserver.Close();
+				procAmzserver = null;	// not started: AmzServerRunning looks for its window alone
 			}
 			
 			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
