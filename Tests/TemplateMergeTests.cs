@@ -29,5 +29,22 @@ namespace Tests
                     File.ReadAllLines(@"D:\HMI\Tmplstruct.dat"));
             }
         }
+
+        [Fact]
+        public void KeepsANewTemplateThatFailsToMove()
+        {
+            using (new WorkFolder())
+            {
+                Directory.CreateDirectory(@"D:\HMI\Templates/12");
+                Directory.CreateDirectory(@"D:\HMI\NEWTEMPL/12");
+                File.WriteAllText(@"D:\HMI\NEWTEMPL/12/t.tpl", "new");
+                File.WriteAllLines(@"D:\HMI\GenericTemplates.txt", new[] { "Generic Templates\\A" });
+
+                Programs.Run("TemplateMerge");
+
+                Assert.Equal("new", File.ReadAllText(@"D:\HMI\NEWTEMPL/12/t.tpl"));
+                Assert.Equal(new[] { "Generic Templates\\A" }, File.ReadAllLines(@"D:\HMI\Tmplstruct.dat"));
+            }
+        }
     }
 }

@@ -45,7 +45,8 @@ namespace TemplateMerge
             }
             Console.WriteLine();
             Console.WriteLine("Importing generic templates");
-            SubDirs = Directory.GetDirectories(GenericTemplatesSourceDirectory);
+            bool movedAll = true;
+            SubDirs = Directory.Exists(GenericTemplatesSourceDirectory) ? Directory.GetDirectories(GenericTemplatesSourceDirectory) : new string[0]; //Gone after an earlier run
             foreach (string dir in SubDirs)
             {
                 string[] tmp = dir.Split(Path.DirectorySeparatorChar);
@@ -58,9 +59,13 @@ namespace TemplateMerge
                 catch (Exception ex)
                 {
                     ErrorMessage("Failed to move!", ex.ToString());
+                    movedAll = false;
                 }
             }
-            DeleteDirectoryTree(GenericTemplatesSourceDirectory);
+            if (movedAll && Directory.Exists(GenericTemplatesSourceDirectory)) //Keep the templates that failed to move
+            {
+                DeleteDirectoryTree(GenericTemplatesSourceDirectory);
+            }
 
             //Make new merged Tmplstruct.dat file
             List<string> lsNewTmplstruct = new List<string>(File.ReadAllLines(GenericTemplateMergeListFile));
