@@ -16,6 +16,19 @@ namespace Tests
             return new CHmiVersionNumber(label);
         }
 
+        // the text of a file that a running Startup Manager writes, once it holds the text looked for (10 s at most)
+        static string TextOnceItHolds(string path, string expected)
+        {
+            string text = "";
+            for (int wait = 0; wait < 10000 && !text.Contains(expected); wait += 200, Thread.Sleep(200))
+            {
+                if (File.Exists(path))
+                    using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                        text = reader.ReadToEnd();
+            }
+            return text;
+        }
+
         [Fact]
         public void VersionsOrderByNumberThenSubVersionThenRRelease()
         {
@@ -37,6 +50,26 @@ namespace Tests
             Assert.True(V("R12a") != V("R13a"));
             Assert.True(V("R12a") != V("R12b"));
             Assert.Throws<Exception>(() => V("Rabc"));
+        }
+
+        [Fact]
+        public void ModeBFindsAnMsiInstallerOnAUsbDriveOtherThanE()
+        {
+            using (new WorkFolder())
+            {
+                Directory.CreateDirectory(@"D:\");
+                Directory.CreateDirectory(@"F:\");
+                File.WriteAllText(@"D:\/TM1800 SW 1.0.exe", "");
+                File.WriteAllText(@"F:\/TM1800 SW 2.0.msi", "");
+                string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TM1800 Startup Manager.exe");
+                using (Process b = Process.Start(new ProcessStartInfo("mono", "\"" + program + "\" B") { UseShellExecute = false }))
+                {
+                    string log = TextOnceItHolds(@"D:\StartUpMgrB.txt", "USB found");
+                    b.Kill();
+                    Assert.Contains("Install files found: 1", log);
+                    Assert.Contains("USB found", log);
+                }
+            }
         }
 
         [Fact]
@@ -74,12 +107,7 @@ namespace Tests
                 EventLog.WriteEntry("Some Service", "Service started");
                 EventLog.WriteEntry("Application Error", "Faulting application name: HMI.exe", EventLogEntryType.Error);
 
-                string text = "";
-                for (int wait = 0; wait < 10000 && !text.Contains("HMI.exe"); wait += 200, Thread.Sleep(200))
-                {
-                    using (var reader = new StreamReader(new FileStream(@"D:\EventLog.txt", FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                        text = reader.ReadToEnd();
-                }
+                string text = TextOnceItHolds(@"D:\EventLog.txt", "HMI.exe");
                 Assert.StartsWith("Application Error : ", text);
                 Assert.Contains("Description: " + Environment.NewLine + "Faulting application name: HMI.exe", text);
                 Assert.DoesNotContain("Service started", text);

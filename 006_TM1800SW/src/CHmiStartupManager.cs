@@ -552,7 +552,10 @@ namespace TM1800SW
                     return;
                 }
                 DualLog("TM1800 service is running, will try to stop it.");
-                sc.Stop();
+                if (!sc.Status.Equals(ServiceControllerStatus.StopPending))
+                {
+                    sc.Stop();
+                }
                 DualLog("Stop command sent, will wait for status change.");
 
                 try
@@ -585,6 +588,7 @@ namespace TM1800SW
         private void RunTM1800Installation(string installer, bool repair)
         {
             StringBuilder sb;
+            string program = "msiexec";
             try
             {
                 sb = new StringBuilder();
@@ -596,7 +600,7 @@ namespace TM1800SW
                     // /L*V Specifies verbose log file that captures all possible information. Logs all information except for the v and x options. To include these options, use "/L*V+ logfile"
 
                     // Set logging path, since default is relative to installer file.
-                    sb.Append("msiexec /");
+                    sb.Append("/");
                     sb.Append(installer.EndsWith(".msp") ? 'p' : 'i');
                     sb.Append(" \"D:\\");
                     sb.Append(installer);
@@ -610,8 +614,7 @@ namespace TM1800SW
                 else
                 {
                     // Just run the .exe. Individual adaption instead.
-                    sb.Append("D:\\");
-                    sb.Append(installer);
+                    program = "D:\\" + installer;
                 }
             }
             catch (Exception e)
@@ -621,7 +624,10 @@ namespace TM1800SW
 
             try
             {
-                ExecuteAndWait(sb.ToString(), @"D:\", "", true);
+                if (!ExecuteAndWait(program, @"D:\", sb.ToString(), true))
+                {
+                    throw new Exception("The installer did not run: " + program + " " + sb);
+                }
             }
             catch (Exception e)
             {
@@ -780,6 +786,7 @@ namespace TM1800SW
                     DirectoryInfo sourceDir = new DirectoryInfo(stringToCheck);
                     Log("CheckUSBWithInstaller started");
                     List<FileInfo> files = new List<FileInfo>(sourceDir.GetFiles("TM1800 SW *.exe"));
+                    files.AddRange(sourceDir.GetFiles("TM1800 SW *.msi"));
 
                     if (files.Count >= 1)
                     {

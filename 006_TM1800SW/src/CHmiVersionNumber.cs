@@ -87,6 +87,9 @@ namespace TM1800SW
         /// </summary>
         public static bool operator ==(CHmiVersionNumber compVersion1, CHmiVersionNumber compVersion2)
         {
+            if (ReferenceEquals(compVersion1, null) || ReferenceEquals(compVersion2, null))
+                return ReferenceEquals(compVersion1, compVersion2);
+
             bool retVal = true;
 
             if (compVersion1.m_chSubVersion != compVersion2.m_chSubVersion)
@@ -116,7 +119,7 @@ namespace TM1800SW
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return m_nVersion ^ (m_chSubVersion << 16) ^ (m_chReleaseState << 24);
         }
     }
 }
