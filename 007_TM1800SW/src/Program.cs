@@ -96,6 +96,7 @@ namespace TM1800SW
         {
             PROCESS_INFORMATION processInfo;
             STARTUPINFO sInfo = new STARTUPINFO();
+            sInfo.cb = Marshal.SizeOf(sInfo);
             System.Text.StringBuilder szArguments = new System.Text.StringBuilder();
             int processId = 0;
 
@@ -108,6 +109,8 @@ namespace TM1800SW
             if (result == true)
             {
                 processId = processInfo.dwProcessId;
+                CloseHandle(processInfo.hProcess);
+                CloseHandle(processInfo.hThread);
             }
             return processId;
         }
@@ -226,7 +229,7 @@ namespace TM1800SW
             {
                 if (m_streamWriter != null)
                 {
-                    m_streamWriter.WriteLine("Inner exception");
+                    m_streamWriter.WriteLine("Exception: " + e.Message + (e.InnerException != null ? " Inner exception: " + e.InnerException.Message : ""));
                     m_streamWriter.Flush();
                 }
                 ShowGenericErrMsg(e.Message + (e.InnerException != null ? "\n\nInner exception: " + e.InnerException.Message : ""));
@@ -431,9 +434,13 @@ namespace TM1800SW
             try
             {
                 Console.WriteLine("Starting the actual installation...");
-                RunAs.StartProcessAndExit(Consts.ADMIN_USER_NAME, Consts.DOMAIN,
+                int error = RunAs.StartProcessAndExit(Consts.ADMIN_USER_NAME, Consts.DOMAIN,
                                             m_strAdminPwd, sb.ToString(),
                                             Consts.MSIP_DESTINATION_PATH);
+                if (error != 0)
+                {
+                    throw new Exception("The installation could not be started, error " + error);
+                }
 
             }
             catch (Exception e)
