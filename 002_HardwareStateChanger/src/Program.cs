@@ -48,8 +48,10 @@ namespace HardwareStateChanger
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine(ex.Message);
+                Environment.ExitCode = 1;
             }
         }
     }
