@@ -97,7 +97,7 @@ namespace DebugUtility
 
                     String header = className + "." + methodName + " - ";
                     
-                    if (traceLevel == TraceLevel.Error)
+                    if (level == TraceLevel.Error)
                     {
                         header = header.PadLeft(40, '#');
                     }
@@ -128,7 +128,7 @@ namespace DebugUtility
                             break;
                     }
 
-                    if (traceLevel == TraceLevel.Error)
+                    if (level == TraceLevel.Error)
                     {
                         header = header.PadLeft(40, '#');
                     }
@@ -151,7 +151,7 @@ namespace DebugUtility
                     String header = className + "." + methodName + " - ";
                     string message = string.Format(format, args);
                                         
-                    if (traceLevel == TraceLevel.Error)
+                    if (level == TraceLevel.Error)
                     {
                         header = header.PadLeft(40, '#');
                     }
@@ -184,10 +184,10 @@ namespace DebugUtility
 
                     stackTrace = new System.Diagnostics.StackTrace(ex, true);
 
-                    for (int i= 4; i>=1; i--)
+                    for (int i= 4; i>=0; i--)
                     {
                         StackFrame frame = stackTrace.GetFrame(i);
-                        if (frame == null)
+                        if (frame == null || frame.GetMethod() == null)
                         {
                             continue;
                         }
