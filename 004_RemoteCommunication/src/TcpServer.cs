@@ -639,14 +639,9 @@ namespace RemoteCommunication
 				proc.Kill(); 
 				proc.Close();
 			} 
-			catch (ArgumentException) 
+			catch (Exception e) when (e is ArgumentException || e is InvalidOperationException) 
 			{ 
-				//Process already exited. 
-				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Warning, "process already exited");
-			}
-			catch (InvalidOperationException) 
-			{ 
-				//Process exited before it was killed. 
+				//Process already exited, before or after it was looked up. 
 				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Warning, "process already exited");
 			}
 

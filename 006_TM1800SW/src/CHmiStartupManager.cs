@@ -783,10 +783,8 @@ namespace TM1800SW
             {
                 try
                 {
-                    DirectoryInfo sourceDir = new DirectoryInfo(stringToCheck);
                     Log("CheckUSBWithInstaller started");
-                    List<FileInfo> files = new List<FileInfo>(sourceDir.GetFiles("TM1800 SW *.exe"));
-                    files.AddRange(sourceDir.GetFiles("TM1800 SW *.msi"));
+                    List<FileInfo> files = GetInstallFile(stringToCheck);
 
                     if (files.Count >= 1)
                     {
