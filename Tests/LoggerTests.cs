@@ -19,7 +19,7 @@ namespace Tests
                 Logger.Write(TraceLevel.Verbose, "too detailed");
                 Logger.Write(TraceLevel.Info, "shown {0}", 1);
                 Logger.Write(TraceLevel.Warning, Logger.LogCategory.ENTRY);
-                Logger.Write(TraceLevel.Error, Logger.LogCategory.End);
+                Logger.Write(TraceLevel.Error, Logger.LogCategory.EXIT);
             }
             finally
             {

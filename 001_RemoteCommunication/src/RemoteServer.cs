@@ -43,7 +43,7 @@ namespace RemoteCommunication {
         void RunServer() {
             DebugUtility.Logger.Write(
                 TraceLevel.Verbose,
-                DebugUtility.Logger.LogCategory.enterMethod);
+                DebugUtility.Logger.LogCategory.ENTRY);
 
             TcpServer tcps;
             if(ipAddress == "")
@@ -69,7 +69,7 @@ namespace RemoteCommunication {
 
             DebugUtility.Logger.Write(
                 TraceLevel.Verbose,
-                DebugUtility.Logger.LogCategory.exitMethod);
+                DebugUtility.Logger.LogCategory.EXIT);
         }
 
         void ParseCommandLine(string[] args) {

@@ -16,7 +16,7 @@ namespace DebugUtility
         private static TraceLevel traceLevel = TraceLevel.Off;
         private static readonly object syncObject = new object();
 
-        public enum LogCategory { ENTRY, EXIT, Entry = ENTRY, Exit = EXIT, EnterMethod = ENTRY, ExitMethod = EXIT, enterMethod = ENTRY, exitMethod = EXIT, Begin = ENTRY, End = EXIT };
+        public enum LogCategory { ENTRY, EXIT };
 
         public Logger()
         {

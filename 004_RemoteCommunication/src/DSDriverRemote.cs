@@ -19,10 +19,10 @@ namespace RemoteCommunication
 
 		public DSDriverRemote(string ipaddress, int port)
 		{
-			Logger.Write(TraceLevel.Verbose, Logger.LogCategory.Entry);
+			Logger.Write(TraceLevel.Verbose, Logger.LogCategory.ENTRY);
 			client = new TcpDriverClient(ipaddress, port);
 			syncMessageRequest = new SyncMessageRequest(this);
-			Logger.Write(TraceLevel.Verbose, Logger.LogCategory.Exit);
+			Logger.Write(TraceLevel.Verbose, Logger.LogCategory.EXIT);
 		}
 
 		public bool IsOnline()

@@ -31,8 +31,8 @@ namespace RemoteCommunication
 		#region construction
 		public DriverServer()
 		{
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Entry);
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Exit);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.ENTRY);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.EXIT);
 		}
 		#endregion
 
@@ -40,25 +40,25 @@ namespace RemoteCommunication
 		#region public override
 		public override void OnNewConnection(Socket tcpclient, TcpServer tcpserver)
 		{
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Entry);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.ENTRY);
 			buffer = new byte[4 * sizeof(byte)];
 			client = tcpclient;
 			server = tcpserver;
 			stream = new NetworkStream(tcpclient, FileAccess.ReadWrite, false);
 			reader = new BinaryReader(stream);
 			writer = new BinaryWriter(stream);
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Exit);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.EXIT);
 		}
 
 		public override object Clone()
 		{
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Entry);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.ENTRY);
 			return new DriverServer();
 		}
 
 		public override void OnAcceptConnection(AsyncCallback datareadycallback)
 		{
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Entry);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.ENTRY);
 			SendConfirmationToClient(250);
 
 
@@ -75,21 +75,21 @@ namespace RemoteCommunication
 				this.HandleException(exc);
 			}
 
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Exit);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.EXIT);
 		}
 
 		private void OnClientTimeout(object sender, System.Timers.ElapsedEventArgs e)
 		{
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Entry);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.ENTRY);
 			Logger.Write(System.Diagnostics.TraceLevel.Info, "dropping client...");
 			server.DropConnection(this);
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Exit);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.EXIT);
 		}
 
 
 		public override void OnReceiveData(System.IAsyncResult ar, AsyncCallback datareadycallback)
 		{
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Entry);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.ENTRY);
 			try
 			{
 				stream.EndRead(ar);
@@ -101,7 +101,7 @@ namespace RemoteCommunication
 				if (!validClient && type != 0x01)
 				{
 					server.DropConnection(this);
-					Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Exit);
+					Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.EXIT);
 					return;
 				}
 
@@ -178,7 +178,7 @@ namespace RemoteCommunication
 				Logger.Write(System.Diagnostics.TraceLevel.Warning, ex.Message);
 				this.HandleException(ex);
 			}
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Exit);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.EXIT);
 		}
 		#endregion
 
@@ -187,7 +187,7 @@ namespace RemoteCommunication
 
 		private void SendConfirmationToClient(byte type)
 		{
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Entry);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.ENTRY);
 			if (type == 252 || type == 250)
 			{
 				DataPacket packet = new DataPacket(2060);
@@ -205,12 +205,12 @@ namespace RemoteCommunication
 					this.HandleException(exc);
 				}
 			}
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Exit);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.EXIT);
 		}
 
 		private void SendDataToClient(ref OutData outdata, byte type)
 		{
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Entry);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.ENTRY);
 			if (type == 1)
 			{
 				DataPacket packet = new DataPacket(2060);
@@ -227,12 +227,12 @@ namespace RemoteCommunication
 					this.HandleException(exc);
 				}
 			}
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Exit);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.EXIT);
 		}
 
 		private void ExecuteOrder(ref OutData outdata)
 		{
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Entry);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.ENTRY);
 			InData indata = new InData(2048);
 			WriteData wd = new WriteData(1020);
 
@@ -272,7 +272,7 @@ namespace RemoteCommunication
 				{
 					Logger.Write(System.Diagnostics.TraceLevel.Error, "WRITE_DM length out of range: {0}", indata.inLength.ToString());
 					server.DropConnection(this);
-					Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Exit);
+					Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.EXIT);
 					return;
 				}
 				try
@@ -287,7 +287,7 @@ namespace RemoteCommunication
 					Logger.Write(System.Diagnostics.TraceLevel.Error, "WRITE_DM leaving...");
 					Logger.WriteException(System.Diagnostics.TraceLevel.Error, exc);
 					this.HandleException(exc);
-					Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Exit);
+					Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.EXIT);
 					return;
 				}
 				outdata.status = server.DriverS.WriteDspDataMemory(wd.memoryAddress, wd.bufferSize, wd.moduleNumber, wd.shortDataArray) ? STATUS_OK : STATUS_FAIL;
@@ -347,7 +347,7 @@ namespace RemoteCommunication
 				string cname = this.GetControlCodeName(indata.controlCode);
 				Logger.Write(System.Diagnostics.TraceLevel.Error, "unknown control code: {0}", cname);
 			}
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Exit);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.EXIT);
 		}
 
 		private bool ClientConnected()
@@ -376,10 +376,10 @@ namespace RemoteCommunication
 
 		private void HandleException(Exception ex)
 		{
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Entry);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.ENTRY);
 			Logger.Write(System.Diagnostics.TraceLevel.Error, "drop this connection...");
 			server.DropConnection(this);
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Exit);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.EXIT);
 		}
 
 		#endregion
@@ -388,7 +388,7 @@ namespace RemoteCommunication
 		#region OnDropConnection()
 		public override void OnDropConnection()
 		{
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Entry);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.ENTRY);
 			disconnectOngoing = true;
 			try
 			{
@@ -423,7 +423,7 @@ namespace RemoteCommunication
 			{
 				Logger.WriteException(System.Diagnostics.TraceLevel.Error, exc);
 			}
-			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.Exit);
+			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.EXIT);
 		}
 		#endregion
 

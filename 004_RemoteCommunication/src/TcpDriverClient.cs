@@ -36,7 +36,7 @@ namespace RemoteCommunication
 
 		public TcpDriverClient(string hostaddress, int portnumber)
 		{
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EnterMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ENTRY );
 			
 			host = hostaddress;
 			port = portnumber;
@@ -49,12 +49,12 @@ namespace RemoteCommunication
 			this.receiveDataCallback = new AsyncCallback( this.ReceivedCallback );
 			this.connectDoneCallback = new AsyncCallback( this.ConnectCallback);
 
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ExitMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EXIT );
 		}
 
 		~TcpDriverClient()
 		{
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EnterMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ENTRY );
 			
 			if (null != writer)
 			{
@@ -69,13 +69,13 @@ namespace RemoteCommunication
 				stream.Close(); 
 			}
 
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ExitMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EXIT );
 		}
 
 		// connect to server
 		public bool ConnectToServer()
 		{
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EnterMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ENTRY );
 			
 			// create TcpClient object and connect to drvr on specified port
 			try 
@@ -123,7 +123,7 @@ namespace RemoteCommunication
 				online = false;
 			}
 			
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ExitMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EXIT );
 			return online;
 		}
 		
@@ -131,7 +131,7 @@ namespace RemoteCommunication
 		{
 			lock (this)
 			{
-				Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EnterMethod );
+				Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ENTRY );
 				
 				if (server != null)
 				{
@@ -148,14 +148,14 @@ namespace RemoteCommunication
 				}
 			}
 
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ExitMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EXIT );
 		}
 		
 		#region Send/Receive Methods
 
 		public bool SendPackage( DataPacket packet )
 		{
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EnterMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ENTRY );
 			
 			CopyTcpPacketToBuffer( packet, ref buffer );
 			
@@ -179,7 +179,7 @@ namespace RemoteCommunication
 				HandleException(ex);
 			}
 			
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ExitMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EXIT );
 			return this.Online;
 		}
 
@@ -188,7 +188,7 @@ namespace RemoteCommunication
 		/// </summary>
 		public bool StartReceive()
 		{
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EnterMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ENTRY );
 			
 			this.receivedDone.Reset();
 
@@ -210,13 +210,13 @@ namespace RemoteCommunication
 				HandleException(ex);
 			}
 			
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ExitMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EXIT );
 			return this.Online;
 		}
 
 		public bool ReceivePackage( out OutData outdata )
 		{
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EnterMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ENTRY );
 
 			DataPacket returnPacket = new DataPacket(2060);
 			outdata = new OutData(MaxOutDataLength);
@@ -272,7 +272,7 @@ namespace RemoteCommunication
 				outdata.status = 0;
 			}
 
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ExitMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EXIT );
 			return this.Online;
 		}
 		#endregion Send/Receive Methods
@@ -282,7 +282,7 @@ namespace RemoteCommunication
 		
 		private void ReceivedCallback(IAsyncResult ar)
 		{
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EnterMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ENTRY );
 			
 			try 
 			{
@@ -304,12 +304,12 @@ namespace RemoteCommunication
 			
 			receivedDone.Set();
 			
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ExitMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EXIT );
 		}
 		
 		private void ConnectCallback(IAsyncResult ar)
 		{
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EnterMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ENTRY );
 			
 			byte packettype = (byte)DataPacket.PacketType.CONN_REQ;
 			try 
@@ -340,12 +340,12 @@ namespace RemoteCommunication
 				this.connectDone.Set();
 			}
 
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ExitMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EXIT );
 		}
 
 		private void SentCallback(IAsyncResult ar)  
 		{
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EnterMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ENTRY );
 			
 			try 
 			{
@@ -359,7 +359,7 @@ namespace RemoteCommunication
 			
 			sentDone.Set();
 			
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ExitMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EXIT );
 		}
 
 		#endregion callback methods
@@ -369,16 +369,16 @@ namespace RemoteCommunication
 		// exception handling
 		protected void HandleException(Exception ex)
 		{
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EnterMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ENTRY );
 			
 			DisconnectFromServer();
 
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ExitMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EXIT );
 		}
 
 		private void CopyTcpPacketToBuffer(DataPacket packet, ref byte[] buffer)
 		{
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EnterMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ENTRY );
 						
 			// marshall the object to get the byte array
 			byte[] tmpbytarr = StructConverter.StructToByteArray(packet);
@@ -396,7 +396,7 @@ namespace RemoteCommunication
 				HandleException(ex);
 			}
 
-			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.ExitMethod );
+			Logger.Write( TraceLevel.Verbose, Logger.LogCategory.EXIT );
 		}
 		#endregion Helper methods
 	}

@@ -111,7 +111,7 @@ namespace RemoteCommunication
 		public TcpServer(TcpServiceProvider serviceprovider, int portnumber,
 						 string drivername)
 		{	
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 			port					= portnumber;
 			driverName				= drivername;
@@ -119,12 +119,12 @@ namespace RemoteCommunication
 		
 			Init();
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 	public TcpServer(TcpServiceProvider serviceprovider, int serverport,
 						 string driveripnumber, int driverportnumber)
 		{	
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 			serviceProvider			= serviceprovider;		
 			port					= serverport;
@@ -133,7 +133,7 @@ namespace RemoteCommunication
 		
 			Init();
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 
 
@@ -194,7 +194,7 @@ namespace RemoteCommunication
 
 		public void Start()
 		{		
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 			if (HmiEnabled)
 			{
@@ -212,12 +212,12 @@ namespace RemoteCommunication
 				ProcClientEvents();
 			}
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 	
 		private void ProcIncoming()
 		{
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 			try
 			{
@@ -234,7 +234,7 @@ namespace RemoteCommunication
 				HandleException(se);
 			}
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 
 
@@ -311,7 +311,7 @@ namespace RemoteCommunication
 		// this method is called when the hang timer dispatches its callback method
 		private void OnHangTimeout(object sender, System.Timers.ElapsedEventArgs e)
 		{
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 			
 			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Error, "Hanging client timeout occurred");
 
@@ -319,7 +319,7 @@ namespace RemoteCommunication
 
 			SignalClientHang();			// signal the client hang event
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 
 		public void Stop()
@@ -330,7 +330,7 @@ namespace RemoteCommunication
 
 			lock(syncObject)
 			{
-				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 				if (listeningThread != null && listeningThread.IsAlive == true)
 				{
@@ -398,7 +398,7 @@ namespace RemoteCommunication
 			// drop all connections left open
 			DropAllConnections();
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 
 		// drop all connections left open
@@ -406,7 +406,7 @@ namespace RemoteCommunication
 		{
 			lock(syncObject)
 			{
-				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 				// drop all connections left open
 				if (CurrentConnections > 0)
@@ -430,7 +430,7 @@ namespace RemoteCommunication
 
 			SignalDrop();
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 
 		   
@@ -446,7 +446,7 @@ namespace RemoteCommunication
 		{
 			lock (syncObject)
 			{
-				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 				serverservice.OnDropConnection();
 
@@ -458,7 +458,7 @@ namespace RemoteCommunication
 
 			SignalDrop();	// set signal for a dropped client
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 
 		private void ConnectionReadyHandler(Socket client)
@@ -469,7 +469,7 @@ namespace RemoteCommunication
 
 			lock (syncObject)
 			{
-				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 				try
 				{
@@ -517,12 +517,12 @@ namespace RemoteCommunication
 				HandleException(err);
 			}
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 
 		private void AcceptConnectionHandler(Object service)
 		{
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 			TcpServiceProvider client = service as TcpServiceProvider;
 			
@@ -536,12 +536,12 @@ namespace RemoteCommunication
 				HandleException(ex);
 			}
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 
 		private void ReceivedDataReadyHandler(IAsyncResult ar)
 		{
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 			TcpServiceProvider client = ar.AsyncState as TcpServiceProvider;
 
@@ -556,26 +556,26 @@ namespace RemoteCommunication
 			}
 
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 
 		private void HandleException(System.Exception ex)
 		{		
 			// do some error logging and cleanup
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Error, "dropping all clients...");
 
 			DropAllConnections();
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 
 		internal void OnServerEvents(object sender, ServerEventArgs e)
 		{
 			lock (syncObject)
 			{
-				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 				if (e.NewClient == true) // signal for a new client
 				{
@@ -605,23 +605,23 @@ namespace RemoteCommunication
 				}
 			}
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 
 		private void OnNewClientTimout(object sender, System.Timers.ElapsedEventArgs e)
 		{
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Info, "Timeout occurred");
 
 			SignalTimeout();
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 
 		private void KillProcessAndChildren(int pid)
 		{
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 			ManagementObjectSearcher mos = new ManagementObjectSearcher(
 				"Select * From Win32_Process Where ParentProcessID="+pid); 
@@ -645,12 +645,12 @@ namespace RemoteCommunication
 				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Warning, "process already exited");
 			}
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 
 		private void CloseAmzServer()
 		{			
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 			waitForExitEvent.Reset();
 			SendCloseMessageToAmzServer();
@@ -677,12 +677,12 @@ namespace RemoteCommunication
 				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Info, "signaled after WM_CLOSE!");
 			}
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 
 		private void SendCloseMessageToAmzServer()
 		{
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 			IntPtr hwnd = User32.FindWindowByCaption(IntPtr.Zero, AMZSERVER_WINDOW_NAME);
 			if (hwnd != IntPtr.Zero)
@@ -690,7 +690,7 @@ namespace RemoteCommunication
 				User32.SendMessage(hwnd, User32.WM_CLOSE, IntPtr.Zero, IntPtr.Zero); 
 			}
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 
 		private bool   AmzServerRunning
@@ -710,16 +710,16 @@ namespace RemoteCommunication
 
 		private void OnAmzServerExit(object sender, System.EventArgs e)
 		{
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 			waitForExitEvent.Set();
 
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 
 		private void StartAmzServer()
 		{						
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.Begin);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.ENTRY);
 
 			// if it is already running, close it first
 			if (AmzServerRunning)
@@ -759,7 +759,7 @@ namespace RemoteCommunication
 				procAmzserver = null;	// not started: AmzServerRunning looks for its window alone
 			}
 			
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.End);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Verbose, DebugUtility.Logger.LogCategory.EXIT);
 		}
 	}
 
