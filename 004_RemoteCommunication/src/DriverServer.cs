@@ -59,7 +59,7 @@ namespace RemoteCommunication
 		public override void OnAcceptConnection(AsyncCallback datareadycallback)
 		{
 			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.ENTRY);
-			SendConfirmationToClient(250);
+			SendConfirmationToClient((byte)DataPacket.PacketType.CONN_SUCC);
 
 
 			try
@@ -125,8 +125,8 @@ namespace RemoteCommunication
 							server.SignalJoin();
 						}
 						short len = reader.ReadInt16();
-						short tst1 = reader.ReadInt16();
-						int tst2 = reader.ReadInt32();
+						short maxlen = reader.ReadInt16();
+						int dummy = reader.ReadInt32();
 
 						// need more bytes to process this packet
 						if (len > 0) { ExecuteOrder(ref outdata); }
@@ -134,12 +134,12 @@ namespace RemoteCommunication
 						if (outdata.bytesReturned == 0 && !disconnectOngoing)
 						{
 							// send empty dataPacket back to client
-							SendConfirmationToClient(252);
+							SendConfirmationToClient((byte)DataPacket.PacketType.HEARTBEAT);
 						}
 						else if (outdata.bytesReturned > 0 && !disconnectOngoing)
 						{
 							// send our data to client
-							SendDataToClient(ref outdata, 1);
+							SendDataToClient(ref outdata, (byte)DataPacket.PacketType.FROM_SERV);
 						}
 						else if (disconnectOngoing)
 						{
@@ -159,7 +159,7 @@ namespace RemoteCommunication
 
 					default:
 						Logger.Write(System.Diagnostics.TraceLevel.Error, "received (unknown tcp-string) - sending acknowledge");
-						SendConfirmationToClient(252);
+						SendConfirmationToClient((byte)DataPacket.PacketType.HEARTBEAT);
 						break;
 				}
 				if (!disconnectOngoing)
@@ -188,7 +188,7 @@ namespace RemoteCommunication
 		private void SendConfirmationToClient(byte type)
 		{
 			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.ENTRY);
-			if (type == 252 || type == 250)
+			if (type == (byte)DataPacket.PacketType.HEARTBEAT || type == (byte)DataPacket.PacketType.CONN_SUCC)
 			{
 				DataPacket packet = new DataPacket(2060);
 				packet.type = type;
@@ -211,7 +211,7 @@ namespace RemoteCommunication
 		private void SendDataToClient(ref OutData outdata, byte type)
 		{
 			Logger.Write(System.Diagnostics.TraceLevel.Verbose, Logger.LogCategory.ENTRY);
-			if (type == 1)
+			if (type == (byte)DataPacket.PacketType.FROM_SERV)
 			{
 				DataPacket packet = new DataPacket(2060);
 				packet.type = type;

@@ -262,7 +262,6 @@ namespace RemoteCommunication
 						Logger.Write(TraceLevel.Error, "unknown packet received...");
 						throw new System.IO.IOException("ReceivePackage - unknown packet type " + returnPacket.type);
 					}
-					break;
 				}
 			}
 			catch(Exception ex)
