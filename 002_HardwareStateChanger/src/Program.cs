@@ -11,20 +11,18 @@ namespace HardwareStateChanger
             try
             {
                 bool do_enable = true;
-                string bParameters = String.Empty;
+                string parameters = String.Empty;
                 string deviceName = String.Empty;
                 string deviceStatus = String.Empty;
-                foreach (string i in args)
-                    bParameters += i + " ";
-                string parameters = bParameters;
+                foreach (string arg in args)
+                    parameters += arg + " ";
 
-                string[] paramParts = new string[] { };
-                paramParts = parameters.Split(new Char[] { '/' });
+                string[] paramParts = parameters.Split(new Char[] { '/' });
                 if (paramParts.Length <= 2 || paramParts.Length > 3)
                     return;
                 deviceName = paramParts[1].Trim();
                 deviceStatus = paramParts[2].Trim() + "d";
-                if (paramParts[2].Trim() == String.Empty || paramParts[2].Trim() == "")
+                if (paramParts[2].Trim() == String.Empty)
                     return;
 
                 switch (deviceStatus.ToLower())
