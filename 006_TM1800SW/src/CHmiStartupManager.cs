@@ -358,7 +358,7 @@ namespace TM1800SW
 
             CloseLogFile();
             progW.Close();
-            System.Threading.Thread.Sleep(MAX_LOG_FILE_SIZE);
+            System.Threading.Thread.Sleep(10000);
         }
 
         // Temporary watch dog.
@@ -370,7 +370,7 @@ namespace TM1800SW
 
             EventLog el = new EventLog();
             el.Log = "Application";
-            el.EntryWritten += OnEvenLog;
+            el.EntryWritten += OnEventLog;
             el.EnableRaisingEvents = true;
 
             while (true)
@@ -379,7 +379,7 @@ namespace TM1800SW
             }
         }
 
-        public void OnEvenLog(object source, EntryWrittenEventArgs e)
+        public void OnEventLog(object source, EntryWrittenEventArgs e)
         {
             EventLogEntry entry = e.Entry;
             if (entry.Source.Equals("Application Error") || entry.Source.Equals("Windows Error Reporting"))
@@ -776,9 +776,7 @@ namespace TM1800SW
         private string CheckUSBForInstaller(int alphabetIndex, ref bool foundInstaller)
         {
             string usbRootDrive = string.Empty;
-            string stringToCheck = String.Empty;
-
-            stringToCheck = Char.ConvertFromUtf32(64 + alphabetIndex) + ":\\";
+            string stringToCheck = Char.ConvertFromUtf32(64 + alphabetIndex) + ":\\";
             if (Directory.Exists(stringToCheck))
             {
                 try
