@@ -129,8 +129,7 @@ namespace TM1800SW
             }
             else
             {
-                int iError = Marshal.GetLastWin32Error();
-                return iError;
+                return Marshal.GetLastWin32Error();
             }
         }
         public static int StartProcessAndExit(String szName,
@@ -145,8 +144,7 @@ namespace TM1800SW
             }
             else
             {
-                int iError = Marshal.GetLastWin32Error();
-                return iError;
+                return Marshal.GetLastWin32Error();
             }
         }
     }
@@ -161,7 +159,7 @@ namespace TM1800SW
         [STAThread]
         static void Main(string[] args)
         {
-            CTM1800Updater theClass = new CTM1800Updater(args);
+            new CTM1800Updater(args);
 
         }
         public StreamWriter m_streamWriter = null;
@@ -240,8 +238,7 @@ namespace TM1800SW
 
         private void OpenLogFile()
         {
-            string theStr = "D:\\UpdateLog.txt";
-            m_streamWriter = new StreamWriter(theStr, true, Encoding.ASCII, 2000);
+            m_streamWriter = new StreamWriter("D:\\UpdateLog.txt", true, Encoding.ASCII, 2000);
         }
 
         private void CloseLogFile()
