@@ -737,8 +737,8 @@ namespace RemoteCommunication
 			procAmzserver.StartInfo.FileName = AMZSERVER_PROCESS_NAME;
 			procAmzserver.StartInfo.WorkingDirectory = AMZSERVER_WORKDIR;
 				
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Info, "Filename: \n%s".Replace("%s", procAmzserver.StartInfo.FileName));
-			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Info, "Work DIR: \n%s".Replace("%s", procAmzserver.StartInfo.WorkingDirectory));
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Info, "Filename: \n{0}", procAmzserver.StartInfo.FileName);
+			DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Info, "Work DIR: \n{0}", procAmzserver.StartInfo.WorkingDirectory);
 
 			try
 			{  
@@ -754,7 +754,7 @@ namespace RemoteCommunication
 			}
 			catch (Exception e)
 			{
-				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Error, "Failed to start AMZSERVER.\nError message %d.".Replace("%d", e.Message));
+				DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Error, "Failed to start AMZSERVER.\nError message {0}.", e.Message);
 				procAmzserver.Close();
 				procAmzserver = null;	// not started: AmzServerRunning looks for its window alone
 			}
