@@ -178,8 +178,7 @@ namespace DebugUtility
                 lock (syncObject)
                 {
                     Write(ex.Message);
-                    string separator = "";
-                    separator = separator.PadRight(10, '#');
+                    string separator = "".PadRight(10, '#');
                     Write(GetMethodName() + separator + "EXCEPTION" + separator);
 
                     stackTrace = new System.Diagnostics.StackTrace(ex, true);

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using RemoteCommunication;
 
 namespace RemoteCommunication {
     public class RemoteServer {
@@ -29,7 +28,7 @@ namespace RemoteCommunication {
 
             try {
                 DebugUtility.Logger.SetLogLevel(traceLevel);
-                DebugUtility.Logger.Write(System.Diagnostics.TraceLevel.Info,
+                DebugUtility.Logger.Write(TraceLevel.Info,
                     "port: {0} driver: {1} traceLevel: {2} ipAddress: {3}",
                     this.port,
                     driverName, traceLevel.ToString(), ipAddress);
